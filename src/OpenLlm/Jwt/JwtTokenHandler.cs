@@ -1,0 +1,114 @@
+using JWT.Algorithms;
+using JWT.Builder;
+using JWT.Serializers;
+using Microsoft.Extensions.Configuration;
+
+namespace QuaraNo.Common.OpenLlm.Jwt
+{
+    public class JwtTokenHandler : IJwtTokenHandler
+    {
+        public readonly JwtBuilder JwtBuilder;
+
+        public JwtTokenHandler()
+        {
+            JwtBuilder = new JwtBuilder();
+        }
+
+        public virtual Dictionary<string, string> GetSecretsPerDomain(IConfiguration configuration)
+        {
+            Dictionary<string, string> builderSecrets = new Dictionary<string, string>();
+
+            IConfigurationSection? jwtSection = configuration.GetSection("JWT");
+            if (jwtSection != null)
+            {
+                IConfigurationSection? secrets = jwtSection.GetSection("secrets");
+                if (secrets != null)
+                {
+                    IEnumerable<IConfigurationSection> children = secrets.GetChildren();
+                    foreach (IConfigurationSection item in children)
+                    {
+                        builderSecrets.Add(item.Key.ToLowerInvariant(), item.Value);
+                    }
+                }
+            }
+
+            return builderSecrets;
+        }
+
+        protected virtual JwtBuilder GetBuilder(string secret)
+        {
+            return JwtBuilder.Create()
+                                .WithAlgorithm(new HMACSHA256Algorithm()) // symmetric
+                                .WithSecret(secret)
+                                .WithJsonSerializer(new SystemTextSerializer())
+                                .MustVerifySignature();
+        }
+
+        #region IJwtTokenHandler
+        public string GenerateToken(string secret, string issuer, string audience, int seconds)
+        {
+            JwtBuilder builder = GetBuilder(secret);
+
+            string token = CreateToken(secret, new DefaultPayload()
+            {
+                Issuer = issuer,
+                Audience = audience,
+                Seconds = seconds
+            });
+
+            return token;
+        }
+
+        public bool ValidateToken(string secret, string token)
+        {
+            JwtBuilder? builder = GetBuilder(secret);
+            DefaultPayload? valid = builder.Decode<DefaultPayload>(token);
+            return valid != null;
+        }
+
+        public async Task<bool> ValidateTokenAsync(string secret, string token)
+        {
+            await Task.Yield();
+
+            JwtBuilder? builder = GetBuilder(secret);
+
+            DefaultPayload? valid = builder.Decode<DefaultPayload>(token);
+            return valid != null;
+        }
+        #endregion
+
+        #region Encoding
+        public string CreateToken<T>(string secret, T payload)
+            where T : class, new()
+        {
+            if (String.IsNullOrEmpty(secret))
+                throw new Exception("JWT token secret not set");
+
+            JwtBuilder builder = GetBuilder(secret);
+
+            string token = builder.Encode(payload);
+
+            return token;
+        }
+
+        public T DecodeToken<T>(string secret, string token)
+            where T : class, new()
+        {
+            if (String.IsNullOrEmpty(secret))
+                throw new Exception("JWT token secret not set");
+
+            JwtBuilder builder = GetBuilder(secret);
+            T? decoded = builder.Decode<T>(token);
+
+            return decoded;
+        }
+        #endregion
+
+        public class DefaultPayload
+        {
+            public string? Issuer { get; set; }
+            public string? Audience { get; set; }
+            public int? Seconds { get; set; }
+        }
+    }
+}
