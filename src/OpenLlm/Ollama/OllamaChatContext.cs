@@ -350,9 +350,9 @@ public class OllamaChatContext : IChatContext
   }
   public async virtual Task<ResultModel<ChatEmbeddings>> Embeddings(string text, CancellationToken cancellationToken)
   {
-    var response = await Client.PostJson<dynamic>(ApiEmbeddings, new { model = this.EmbeddingsModel ?? this.LanguageModel, text = text, options = new { temperature = this.Temperature } }, this.SetAuthorization, cancellationToken);
+    var response = await Client.PostJson<dynamic>(ApiEmbeddings, new { model = this.EmbeddingsModel ?? this.LanguageModel, prompt = text, options = new { temperature = this.Temperature } }, this.SetAuthorization, cancellationToken);
     var result = new ResultModel<ChatEmbeddings>();
-    if (response.error?.message is string errormessage)
+    if (response.error?.message?.ToString() is string errormessage)
     {
       result.Error = errormessage;
       result.Succes = false;

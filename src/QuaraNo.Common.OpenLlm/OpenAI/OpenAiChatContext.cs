@@ -143,7 +143,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 			AddUserMessage(message);
 			Current.stream = false;
 			dynamic response = await PostChatCompletion(Client, Current, cancellationToken);
-			string? error = response.error?.message as string;
+			string? error = response.error?.message?.ToString();
 			if(error != null)
 			{
 				return new ResultModel<string> { Error = error, Succes = false };
