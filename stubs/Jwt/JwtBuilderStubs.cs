@@ -9,7 +9,10 @@ namespace JWT.Serializers
     {
         public string Serialize(object obj) => JsonSerializer.Serialize(obj);
 
-        public object Deserialize(Type type, string json) => JsonSerializer.Deserialize(json, type)!;
+        // Claims read into a dictionary keep numbers as numbers, so that the validator can read "exp" and "nbf"
+        public object Deserialize(Type type, string json) => type == typeof(Dictionary<string, object>)
+            ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json)!.ToDictionary(p => p.Key, p => p.Value.ValueKind == JsonValueKind.Number ? p.Value.GetDouble() : (object)p.Value)
+            : JsonSerializer.Deserialize(json, type)!;
     }
 }
 
@@ -21,9 +24,11 @@ namespace JWT.Builder
 
         public static string Encode<T>(this JwtBuilder builder, T payload)
         {
+            // A property without a value adds no claim: an "exp" of null would make the token unreadable
             foreach (var property in typeof(T).GetProperties())
             {
-                builder.AddClaim(property.Name, property.GetValue(payload));
+                if (property.GetValue(payload) is object value)
+                    builder.AddClaim(property.Name, value);
             }
             return builder.Encode();
         }

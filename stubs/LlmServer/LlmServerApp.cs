@@ -123,7 +123,7 @@ public static class LlmServerApp
       .Where(m => (string?)m?["role"] == "user").Select(m => (string?)m?["content"]).Reverse();
     var images = messages.SelectMany(m => m?["images"]?.AsArray() ?? []).Select(i => Convert.FromBase64String((string)i!).Length).ToList();
     var tools = body["tools"]?.AsArray().Select(t => t?["function"]).Select(f =>
-      $"{f?["name"]}({string.Join(", ", f?["parameters"]?["properties"]?.AsObject().Select(p => p.Key) ?? [])}): {f?["description"]}").ToList() ?? [];
+      $"{f?["name"]}({string.Join(", ", f?["parameters"]?["properties"]?.AsObject().Select(p => $"{p.Key}: {p.Value?["type"]}") ?? [])}): {f?["description"]}").ToList() ?? [];
     var text = $"You said: {string.Join(" ", said)} ({messages.Count} messages, {images.Count} image{(images.Count == 1 ? "" : "s")} ({images.Sum()} bytes)"
       + (tools.Count > 0 ? $", tools: {string.Join("; ", tools)})" : ")");
     var words = text.Split(' ');

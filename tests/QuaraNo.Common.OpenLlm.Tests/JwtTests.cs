@@ -15,8 +15,20 @@ public class JwtTests
     Assert.True(await handler.ValidateTokenAsync("secret-one", token));
     var payload = handler.DecodeToken<JwtTokenHandler.DefaultPayload>("secret-one", token);
     Assert.Equal(("issuer", "audience", 60), (payload.Issuer, payload.Audience, payload.Seconds));
-    Assert.ThrowsAny<Exception>(() => handler.ValidateToken("secret-two", token));
+    Assert.False(handler.ValidateToken("secret-two", token));
+    Assert.False(handler.ValidateToken("secret-one", "not.a-token"));
     Assert.Equal("JWT token secret not set", Assert.Throws<Exception>(() => handler.CreateToken("", new JwtTokenHandler.DefaultPayload())).Message);
+  }
+
+  [Fact]
+  public async Task TokenIsRefusedAfterItsLifetime()
+  {
+    var handler = new JwtTokenHandler();
+    var token = handler.GenerateToken("secret-one", "issuer", "audience", 1);
+
+    await Task.Delay(2100);
+    Assert.False(handler.ValidateToken("secret-one", token));
+    Assert.False(await handler.ValidateTokenAsync("secret-one", token));
   }
 
   [Fact]

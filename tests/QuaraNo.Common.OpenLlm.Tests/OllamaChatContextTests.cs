@@ -30,10 +30,14 @@ public class OllamaChatContextTests(LlmServerFixture server)
   public async Task StreamChatHandsOnEachChunk()
   {
     var chunks = new List<string>();
-    var result = await Context().StreamChat("Tell me more", chunks.Add);
+    var result = await Context().StreamChat(@"Open C:\temp\new", chunks.Add);
+    var missing = Context();
+    missing.LanguageModel = "missing";
 
     Assert.True(chunks.Count > 1);
     Assert.Equal(result.Data, string.Concat(chunks));
+    Assert.StartsWith(@"You said: Open C:\temp\new (", result.Data);
+    await Assert.ThrowsAsync<HttpRequestException>(() => missing.StreamChat("Hello", chunks.Add));
   }
 
   [Fact]
@@ -94,7 +98,7 @@ public class OllamaChatContextTests(LlmServerFixture server)
 
     var result = await context.Chat("Add 1 and 2");
 
-    Assert.EndsWith("tools: Add(a, b): Adds two numbers)", result.Data);
+    Assert.EndsWith("tools: Add(a: integer, b: integer): Adds two numbers)", result.Data);
   }
 
   [Fact]

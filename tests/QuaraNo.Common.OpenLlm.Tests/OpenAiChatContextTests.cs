@@ -12,11 +12,11 @@ public class OpenAiChatContextTests(LlmServerFixture server)
   public async Task ChatAnswersOrReportsTheServersError()
   {
     var context = Context();
-    var result = await context.Chat("Hello");
+    var result = await context.Chat(@"Hello C:\temp\new");
     var refused = await Context("wrong-key").Chat("Hello");
 
     Assert.True(result.Succes);
-    Assert.Equal(["Be brief", "Hello", "You said: Hello (2 messages, 0 images (0 bytes))"], context.ToList());
+    Assert.Equal(["Be brief", @"Hello C:\temp\new", @"You said: Hello C:\temp\new (2 messages, 0 images (0 bytes))"], context.ToList());
     Assert.False(refused.Succes);
     Assert.Equal("invalid or missing api key", refused.Error);
   }
@@ -31,6 +31,10 @@ public class OpenAiChatContextTests(LlmServerFixture server)
     Assert.True(chunks.Count > 1);
     Assert.Equal(result.Data, string.Concat(chunks));
     Assert.Equal(result.Data, context.ToList().Last());
+
+    var refused = await Context("wrong-key").StreamChat("Hello", null);
+    Assert.False(refused.Succes);
+    Assert.Contains("invalid or missing api key", refused.Error);
   }
 
   [Fact]

@@ -1,7 +1,9 @@
 using JWT.Algorithms;
 using JWT.Builder;
+using JWT.Exceptions;
 using JWT.Serializers;
 using Microsoft.Extensions.Configuration;
+using System.Text.Json;
 
 namespace QuaraNo.Common.OpenLlm.Jwt
 {
@@ -53,7 +55,8 @@ namespace QuaraNo.Common.OpenLlm.Jwt
             {
                 Issuer = issuer,
                 Audience = audience,
-                Seconds = seconds
+                Seconds = seconds,
+                exp = DateTimeOffset.UtcNow.AddSeconds(seconds).ToUnixTimeSeconds()
             });
 
             return token;
@@ -62,8 +65,15 @@ namespace QuaraNo.Common.OpenLlm.Jwt
         public bool ValidateToken(string secret, string token)
         {
             JwtBuilder? builder = GetBuilder(secret);
-            DefaultPayload? valid = builder.Decode<DefaultPayload>(token);
-            return valid != null;
+            try
+            {
+                DefaultPayload? valid = builder.Decode<DefaultPayload>(token);
+                return valid != null;
+            }
+            catch (Exception ex) when (ex is SignatureVerificationException or ArgumentException or FormatException or JsonException)
+            {
+                return false;
+            }
         }
 
         public async Task<bool> ValidateTokenAsync(string secret, string token)
@@ -72,8 +82,15 @@ namespace QuaraNo.Common.OpenLlm.Jwt
 
             JwtBuilder? builder = GetBuilder(secret);
 
-            DefaultPayload? valid = builder.Decode<DefaultPayload>(token);
-            return valid != null;
+            try
+            {
+                DefaultPayload? valid = builder.Decode<DefaultPayload>(token);
+                return valid != null;
+            }
+            catch (Exception ex) when (ex is SignatureVerificationException or ArgumentException or FormatException or JsonException)
+            {
+                return false;
+            }
         }
         #endregion
 
@@ -109,6 +126,7 @@ namespace QuaraNo.Common.OpenLlm.Jwt
             public string? Issuer { get; set; }
             public string? Audience { get; set; }
             public int? Seconds { get; set; }
+            public long? exp { get; set; }
         }
     }
 }

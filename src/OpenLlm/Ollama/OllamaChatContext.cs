@@ -125,12 +125,22 @@ public class OllamaChatContext : IChatContext
       parameters = methodInfo.GetParameters() is ParameterInfo[] parameters && parameters.Length > 0 ? new()
       {
         type = "object",
-        properties = parameters.ToDictionary(k => k.Name!, v => new OllamaChatFunctionParameterPropertyTool() { type = v.ParameterType.Name, description = v.GetCustomAttribute<DisplayAttribute>()?.Description })
+        properties = parameters.ToDictionary(k => k.Name!, v => new OllamaChatFunctionParameterPropertyTool() { type = GetSchemaType(v.ParameterType), description = v.GetCustomAttribute<DisplayAttribute>()?.Description })
       } : null
     };
     (Tools ??= []).Add(toolFunctionName);
   }
   protected virtual List<OllamaChatTools>? Tools { get; set; }
+
+  /// <summary>JSON schema type of a tool parameter</summary>
+  protected virtual string GetSchemaType(Type type) => Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) switch
+  {
+    TypeCode.Boolean => "boolean",
+    TypeCode.Byte or TypeCode.SByte or TypeCode.Int16 or TypeCode.UInt16 or TypeCode.Int32 or TypeCode.UInt32 or TypeCode.Int64 or TypeCode.UInt64 => "integer",
+    TypeCode.Single or TypeCode.Double or TypeCode.Decimal => "number",
+    TypeCode.Object => typeof(System.Collections.IEnumerable).IsAssignableFrom(type) ? "array" : "object",
+    _ => "string",
+  };
 
   protected virtual WebClientHelper CreateClient(string baseUrl)
   {
@@ -331,7 +341,7 @@ public class OllamaChatContext : IChatContext
 
   protected virtual string UnescapeResponse(string responseMessage)
   {
-    return Regex.Unescape(responseMessage);
+    return responseMessage; // the JSON parser has already unescaped it
   }
 
   protected virtual async Task<object> PostChatCompletion(WebClientHelper client, OllamaRequestModel model)

@@ -91,6 +91,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 		{
 			AddUserMessage(message);
 			StringBuilder cache = new();
+			string? error = null;
 			Current.stream = true;
 			await Client.PostEventStream(ApiV1ChatCompletion, Current, CancellationToken.None, SetAuthorization, (state, o) => 
 			{
@@ -99,6 +100,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 					if (o is Exception ex)
 					{
 						Console.Error.WriteLine(ex.Message + "\n" + ex.StackTrace);
+						error = ex.Message;
 					}
 				}
 			}, (eventType, message) => 
@@ -127,7 +129,8 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 			var result = new ResultModel<string>
 			{
 				Data = resultData,
-				Succes = true,
+				Error = error,
+				Succes = error == null,
 			};
 			return result;
 		}
@@ -174,7 +177,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 
 		protected virtual string UnescapeResponse(string responseMessage)
 		{
-			return Regex.Unescape(responseMessage);
+			return responseMessage; // the JSON parser has already unescaped it
 		}
 
 

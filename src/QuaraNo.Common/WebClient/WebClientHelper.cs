@@ -44,7 +44,14 @@ public class WebClientHelper
 
   public virtual async Task PostJsonEventStreamRaw(string path, object body, CancellationToken cancellationToken, Action<HttpRequestMessage>? prepare, Action<string> onLine)
   {
-    await Post(path, body, prepare, cancellationToken, (response, token) => ReadLines(response, token, onLine));
+    await Post(path, body, prepare, cancellationToken, async (response, token) =>
+    {
+      if (!response.IsSuccessStatusCode)
+      {
+        throw new HttpRequestException(await response.Content.ReadAsStringAsync(token), null, response.StatusCode);
+      }
+      await ReadLines(response, token, onLine);
+    });
   }
 
   /// <summary>POST and read the answer as server-sent events</summary>
