@@ -61,27 +61,20 @@ public class WebClientHelper
   {
     try
     {
-      await Post(path, body, prepare, cancellationToken, async (response, token) =>
+      var data = new StringBuilder();
+      await PostJsonEventStreamRaw(path, body, cancellationToken, prepare, line =>
       {
-        if (!response.IsSuccessStatusCode)
+        if (line.StartsWith("data:"))
         {
-          throw new HttpRequestException(await response.Content.ReadAsStringAsync(token), null, response.StatusCode);
+          data.Append(data.Length > 0 ? "\n" : "").Append(line[5..].TrimStart());
         }
-        var data = new StringBuilder();
-        await ReadLines(response, token, line =>
+        else if (line.Length == 0 && data.Length > 0)
         {
-          if (line.StartsWith("data:"))
-          {
-            data.Append(data.Length > 0 ? "\n" : "").Append(line[5..].TrimStart());
-          }
-          else if (line.Length == 0 && data.Length > 0)
-          {
-            onEvent(SseEventTypes.Message, data.ToString());
-            data.Clear();
-          }
-        });
-        if (data.Length > 0) onEvent(SseEventTypes.Message, data.ToString());
+          onEvent(SseEventTypes.Message, data.ToString());
+          data.Clear();
+        }
       });
+      if (data.Length > 0) onEvent(SseEventTypes.Message, data.ToString());
     }
     catch (Exception ex) when (!throwOnError)
     {
