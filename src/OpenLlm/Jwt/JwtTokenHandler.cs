@@ -18,7 +18,7 @@ namespace QuaraNo.Common.OpenLlm.Jwt
 
         public virtual Dictionary<string, string> GetSecretsPerDomain(IConfiguration configuration)
         {
-            Dictionary<string, string> builderSecrets = new Dictionary<string, string>();
+            Dictionary<string, string> secretsPerDomain = new Dictionary<string, string>();
 
             IConfigurationSection? jwtSection = configuration.GetSection("JWT");
             if (jwtSection != null)
@@ -29,12 +29,12 @@ namespace QuaraNo.Common.OpenLlm.Jwt
                     IEnumerable<IConfigurationSection> children = secrets.GetChildren();
                     foreach (IConfigurationSection item in children)
                     {
-                        builderSecrets.Add(item.Key.ToLowerInvariant(), item.Value);
+                        secretsPerDomain.Add(item.Key.ToLowerInvariant(), item.Value);
                     }
                 }
             }
 
-            return builderSecrets;
+            return secretsPerDomain;
         }
 
         protected virtual JwtBuilder GetBuilder(string secret)

@@ -103,10 +103,10 @@ public class OllamaChatContext : IChatContext
       {
         if (info.Capabilities.Contains(OllamaModelInfoCapabilities.CapabilityOptions.embedding))
         {
-          var embedddingLength = info.ModelInfo.GetValueOrDefault(info.Details.Family + ".embedding_length");
-          if (embedddingLength != null)
+          var embeddingLength = info.ModelInfo.GetValueOrDefault(info.Details.Family + ".embedding_length");
+          if (embeddingLength != null)
           {
-            EmbeddingsMaxTokens = ConvertValue.To<int>(embedddingLength);
+            EmbeddingsMaxTokens = ConvertValue.To<int>(embeddingLength);
           }
         }
       }
@@ -117,8 +117,8 @@ public class OllamaChatContext : IChatContext
 
   public virtual void RegisterTool(MethodInfo methodInfo)
   {
-    var toolFunctionName = new OllamaChatTools() { type = "function" };
-    toolFunctionName.function = new()
+    var tool = new OllamaChatTools() { type = "function" };
+    tool.function = new()
     {
       name = methodInfo.Name,
       description = methodInfo.GetCustomAttribute<DisplayAttribute>()?.Description,
@@ -128,7 +128,7 @@ public class OllamaChatContext : IChatContext
         properties = parameters.ToDictionary(k => k.Name!, v => new OllamaChatFunctionParameterPropertyTool() { type = GetSchemaType(v.ParameterType), description = v.GetCustomAttribute<DisplayAttribute>()?.Description })
       } : null
     };
-    (Tools ??= []).Add(toolFunctionName);
+    (Tools ??= []).Add(tool);
   }
   protected virtual List<OllamaChatTools>? Tools { get; set; }
 
