@@ -49,17 +49,13 @@ namespace QuaraNo.Common.OpenLlm.Jwt
         #region IJwtTokenHandler
         public string GenerateToken(string secret, string issuer, string audience, int seconds)
         {
-            JwtBuilder builder = GetBuilder(secret);
-
-            string token = CreateToken(secret, new DefaultPayload()
+            return CreateToken(secret, new DefaultPayload()
             {
                 Issuer = issuer,
                 Audience = audience,
                 Seconds = seconds,
                 exp = DateTimeOffset.UtcNow.AddSeconds(seconds).ToUnixTimeSeconds()
             });
-
-            return token;
         }
 
         public bool ValidateToken(string secret, string token)
@@ -103,9 +99,7 @@ namespace QuaraNo.Common.OpenLlm.Jwt
 
             JwtBuilder builder = GetBuilder(secret);
 
-            string token = builder.Encode(payload);
-
-            return token;
+            return builder.Encode(payload);
         }
 
         public T DecodeToken<T>(string secret, string token)
@@ -115,9 +109,7 @@ namespace QuaraNo.Common.OpenLlm.Jwt
                 throw new Exception("JWT token secret not set");
 
             JwtBuilder builder = GetBuilder(secret);
-            T? decoded = builder.Decode<T>(token);
-
-            return decoded;
+            return builder.Decode<T>(token);
         }
         #endregion
 

@@ -144,15 +144,13 @@ public class OllamaChatContext : IChatContext
 
   protected virtual WebClientHelper CreateClient(string baseUrl)
   {
-    var client = new WebClientHelper(null, new Uri(this.BaseUrl!))
+    return new WebClientHelper(null, new Uri(this.BaseUrl!))
     {
       DefaultRequestTimeout = TimeOutInSeconds,
       CancellationRequestTimeout = TimeOutInSeconds,
       UseCancellationTimeoutOnSend = false
 
     };
-
-    return client;
   }
 
   protected virtual OllamaRequestModel Current
@@ -269,8 +267,7 @@ public class OllamaChatContext : IChatContext
     if (!message.StartsWith("{")) return;
     var responseMessage = JsonConvert.DeserializeObject<OllamaChatResponse>(message)
       ?.message
-      ?.content
-      ?.ToString();
+      ?.content;
     if (string.IsNullOrEmpty(responseMessage)) return;
     var unescapedResponseMessage = UnescapeResponse(responseMessage);
     cache.Append(unescapedResponseMessage);

@@ -126,13 +126,12 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 				AddAssistantMessage(resultData);
 			}
 
-			var result = new ResultModel<string>
+			return new ResultModel<string>
 			{
 				Data = resultData,
 				Error = error,
 				Succes = error == null,
 			};
-			return result;
 		}
 
 
@@ -152,9 +151,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 				return new ResultModel<string> { Error = error, Succes = false };
 			}
 
-			var result = GetResponse(response);
-
-			return result;
+			return GetResponse(response);
 		}
 
 
