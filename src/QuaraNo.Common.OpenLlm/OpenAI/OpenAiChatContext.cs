@@ -68,7 +68,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 
 					if (!string.IsNullOrEmpty(SystemPrompt))
 					{
-						_current.messages.Add(new Chat { role = "system", content = SystemPrompt });
+						_current.messages.Add(new Chat { role = OpenAIRequestModel.RoleSystem, content = SystemPrompt });
 					}
 				}
 				return _current!;
@@ -78,12 +78,12 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 
 		protected virtual void AddUserMessage(string prompt)
 		{
-			Current.messages.Add(new Chat { role = "user", content = prompt });
+			Current.messages.Add(new Chat { role = OpenAIRequestModel.RoleUser, content = prompt });
 		}
 
 		protected virtual void AddAssistantMessage(string prompt)
 		{
-			Current.messages.Add(new Chat { role = "assistant", content = prompt });
+			Current.messages.Add(new Chat { role = OpenAIRequestModel.RoleAssistant, content = prompt });
 		}
 
 
@@ -215,7 +215,7 @@ namespace QuaraNo.Common.OpenLlm.OpenAI
 
 		public virtual void AddUserMessageFileContent(string filename, string fileContent)
 		{
-			Current.messages.Add(new Chat { role = "user", content = $"Here you have the content of file \"{filename}\":\n\n{fileContent}" });
+			Current.messages.Add(new Chat { role = OpenAIRequestModel.RoleUser, content = $"Here you have the content of file \"{filename}\":\n\n{fileContent}" });
 		}
 	}
 }
